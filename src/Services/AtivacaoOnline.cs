@@ -10,7 +10,8 @@ namespace VisualizadorDanfe.Services;
 /// </summary>
 public static class AtivacaoOnline
 {
-    public const string UrlApi    = "https://vendor.example/visualizador/api";
+    // The VISUALIZADOR_API environment variable points the program at another server.
+    public static readonly string UrlApi = Environment.GetEnvironmentVariable("VISUALIZADOR_API") ?? "https://vendor.example/visualizador/api";
     public const string UrlComprar = "https://vendor.example/visualizador/";
 
     // Cliente HTTP reutilizável

@@ -213,7 +213,7 @@ public static class NfeParser
 
     // -------- utilitários --------
 
-    private static Empresa LerEmpresa(XElement? e)
+    internal static Empresa LerEmpresa(XElement? e)
     {
         var empresa = new Empresa();
         if (e == null) return empresa;
@@ -224,9 +224,10 @@ public static class NfeParser
         empresa.InscricaoEstadual = Texto(e, "IE");
         empresa.InscricaoEstadualST = Texto(e, "IEST");
 
-        // The address element is named by role (enderEmit or enderDest), or ender in other groups;
-        // the first that exists is used.
-        var ender = Buscar(e, "enderEmit") ?? Buscar(e, "enderDest") ?? Buscar(e, "ender");
+        // The address element is named by role (enderEmit, enderDest, or in a CT-e enderReme,
+        // enderExped, enderReceb and enderToma), or ender in other groups; the first that exists is used.
+        var ender = Buscar(e, "enderEmit") ?? Buscar(e, "enderDest") ?? Buscar(e, "enderReme")
+            ?? Buscar(e, "enderExped") ?? Buscar(e, "enderReceb") ?? Buscar(e, "enderToma") ?? Buscar(e, "ender");
         if (ender != null)
         {
             empresa.Logradouro = Texto(ender, "xLgr");
@@ -238,22 +239,24 @@ public static class NfeParser
             empresa.Cep = FormatarCep(Texto(ender, "CEP"));
             empresa.Telefone = Texto(ender, "fone");
         }
+        // In a CT-e the phone of rem, dest, exped and receb is a child of the party, not of its address.
+        if (empresa.Telefone.Length == 0) empresa.Telefone = Texto(e, "fone");
         return empresa;
     }
 
     /// <summary>Primeiro elemento descendente com o nome informado (qualquer namespace).</summary>
-    private static XElement? Buscar(XElement? raiz, string nomeLocal)
+    internal static XElement? Buscar(XElement? raiz, string nomeLocal)
     {
         if (raiz == null) return null;
         // Descendants walks in document order, so the first match may sit at any depth.
         return raiz.Descendants().FirstOrDefault(x => x.Name.LocalName == nomeLocal);
     }
 
-    private static IEnumerable<XElement> Todos(XElement raiz, string nomeLocal) =>
+    internal static IEnumerable<XElement> Todos(XElement raiz, string nomeLocal) =>
         raiz.Descendants().Where(x => x.Name.LocalName == nomeLocal);
 
     /// <summary>Texto do primeiro filho direto (ou depois descendente) com um dos nomes, testando em ordem.</summary>
-    private static string Texto(XElement raiz, params string[] nomesLocais)
+    internal static string Texto(XElement raiz, params string[] nomesLocais)
     {
         foreach (var nome in nomesLocais)
         {
@@ -267,7 +270,7 @@ public static class NfeParser
         return "";
     }
 
-    private static decimal Decimal(XElement? raiz, params string[] nomesLocais)
+    internal static decimal Decimal(XElement? raiz, params string[] nomesLocais)
     {
         // Callers pass a non-null element; every call site checks it for null first.
         var texto = Texto(raiz!, nomesLocais);
@@ -281,7 +284,7 @@ public static class NfeParser
     /// Valores com offset (ex.: 2026-07-23T09:48:18-05:00) são convertidos para o fuso local;
     /// valores sem offset são tomados como hora local.
     /// </summary>
-    private static string FormatarData(string valor)
+    internal static string FormatarData(string valor)
     {
         if (string.IsNullOrWhiteSpace(valor)) return "";
         // Example: "2026-07-23T09:48:18-05:00" shown as local time. Without an offset, the value
@@ -313,7 +316,7 @@ public static class NfeParser
     /// Normaliza quebras de linha e escapes literais em campos de texto livre e troca
     /// ordinais digitados como dígito + "o"/"a" (ex.: "1o", "3a") por º/ª.
     /// </summary>
-    private static string NormalizarQuebras(string texto)
+    internal static string NormalizarQuebras(string texto)
     {
         if (string.IsNullOrEmpty(texto)) return texto;
 
