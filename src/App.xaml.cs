@@ -18,9 +18,10 @@ namespace VisualizadorDanfe
 
             Licenca = new LicencaManager();
 
-            // Revalida em segundo plano se já estiver ativado (detecta cancelamento/chargeback).
+            // Revalida em segundo plano se já estiver ativado (detecta cancelamento/chargeback),
+            // ou revogado (o servidor pode liberar de novo).
             // Rede indisponível = mantém liberado; só revoga com confirmação explícita do servidor.
-            if (Licenca.Estado == EstadoLicenca.Ativado)
+            if (Licenca.Estado is EstadoLicenca.Ativado or EstadoLicenca.Revogado)
             {
                 try
                 {

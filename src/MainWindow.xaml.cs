@@ -311,9 +311,9 @@ public partial class MainWindow : Window
 
     private void AjustarLargura_Click(object sender, RoutedEventArgs e)
     {
-        // Dividing by the current zoom recovers the unscaled width; 40 DIPs are left for the
-        // border's 20 DIP margins on each side.
-        var larguraNatural = areaDanfe.ActualWidth / _zoom;
+        // ActualWidth is measured before the LayoutTransform, so it is already the unscaled width;
+        // 40 DIPs are left for the border's 20 DIP margins on each side.
+        var larguraNatural = areaDanfe.ActualWidth;
         if (larguraNatural <= 0) return;
         var disponivel = scrollDanfe.ViewportWidth - 40;
         AplicarZoom(disponivel / larguraNatural);
