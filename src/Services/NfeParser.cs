@@ -305,9 +305,9 @@ public static class NfeParser
     /// sem ele cai no campo avulso de hora (hSaiEnt).</summary>
     private static string FormatarHora(string dataHora, string horaAvulsa = "")
     {
-        // Unlike FormatarData, a value without an offset is taken here as UTC before it is
-        // converted to local time. An empty value fails to parse and falls back to horaAvulsa.
-        if (DateTimeOffset.TryParse(dataHora, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var d))
+        // Like FormatarData, a value without an offset is taken as already local. An empty value
+        // fails to parse and falls back to horaAvulsa.
+        if (DateTimeOffset.TryParse(dataHora, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out var d))
             return d.ToLocalTime().ToString("HH:mm:ss");
         return horaAvulsa.Trim();
     }

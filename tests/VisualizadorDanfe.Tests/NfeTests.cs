@@ -81,12 +81,16 @@ public class NfeTests
 
         var nf = NfeParser.Parse(XDocument.Parse("""
             <nfeProc><NFe><infNFe Id="NFe1">
+              <ide><dhSaiEnt>2026-12-01T14:30:00</dhSaiEnt></ide>
               <dest><xNome>X</xNome><enderDest><CEP>1234</CEP></enderDest></dest>
               <infAdic><infCpl>  Linha 1\r\nLinha 2\t3a via \n\n Pagamento em 1o vencimento  </infCpl></infAdic>
             </infNFe></NFe><protNFe><infProt><dhRecbto>2026-12-10T09:31:05-03:00</dhRecbto><xMotivo>Rejeicao</xMotivo></infProt></protNFe></nfeProc>
             """));
         // A CEP that is not 8 digits is shown as written.
         Assert.Equal("1234", nf.Destinatario.Cep);
+        // A departure time without an offset is local in both the date and the hour.
+        Assert.Equal("01/12/2026 14:30:00", nf.DataSaidaEntrada);
+        Assert.Equal("14:30:00", nf.HoraSaida);
         Assert.Equal("Linha 1\nLinha 2 3ª via\nPagamento em 1º vencimento", nf.InformacoesAdicionais);
         Assert.False(nf.TemLocalEntrega);
         Assert.Equal("Rejeicao", nf.Situacao);
