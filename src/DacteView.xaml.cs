@@ -46,11 +46,9 @@ namespace VisualizadorDanfe
             txtChave.Text = FormatarChave(cte.ChaveAcesso);
             txtProtocolo.Text = cte.Protocolo;
 
-            if (!string.IsNullOrEmpty(cte.ChaveAcesso))
-                imgBarcode.Source = Code128.Gerar(cte.ChaveAcesso, 44);
-            // The QR image is cleared to null when there is no QR text, so a reused view never
-            // keeps a stale code; the barcode above is only set when a key exists and keeps any
-            // previous image otherwise.
+            imgBarcode.Source = string.IsNullOrEmpty(cte.ChaveAcesso) ? null : Code128.Gerar(cte.ChaveAcesso, 44);
+            // The barcode and QR images are cleared to null when there is no key or QR text, so a
+            // reused view never keeps a stale code.
             imgQr.Source = string.IsNullOrWhiteSpace(cte.QrCode) ? null : GerarQr(cte.QrCode);
 
             // Dados da prestação

@@ -665,12 +665,8 @@ public partial class MainWindow : Window
             const double dpiPdf = 200;
             const double pxPorDip = dpiPdf / 96.0;           // ≈2,0833
             var bmp = RenderizarAreaDanfe(larguraDoc, alturaFinal, dpiPdf);
-            // Page count rounds up, but the 0.02 slack keeps a document just over a page boundary
-            // from getting an almost empty extra page; e.g. 2.01 pages of height gives 3, while
-            // 2.015 would give 2 without that slack... note Ceiling(2.01-0.02)=2, so content up to
-            // 0.02 page past the boundary is folded into the previous count and the last sliver is
-            // then dropped by the height check below.
-            int totalPaginas = Math.Max(1, (int)Math.Ceiling(alturaFinal / alturaPaginaDip - 0.02));
+            // Page count rounds up, so content just past a page boundary still gets its own page.
+            int totalPaginas = Math.Max(1, (int)Math.Ceiling(alturaFinal / alturaPaginaDip));
 
             using var pdf = new PdfSharp.Pdf.PdfDocument();
             for (int pagina = 0; pagina < totalPaginas; pagina++)
@@ -678,7 +674,7 @@ public partial class MainWindow : Window
                 double yPaginaDip = pagina * alturaPaginaDip;
                 double alturaPaginaAtualDip = Math.Min(alturaPaginaDip, alturaFinal - yPaginaDip);
                 // Stops before emitting a page whose remaining slice is half a DIP or less, which
-                // can happen when the page count was rounded down by the slack above.
+                // can happen when the height passes a page boundary by a rounding error.
                 if (alturaPaginaAtualDip <= 0.5) break;
 
                 int yPx = (int)Math.Round(yPaginaDip * pxPorDip);
