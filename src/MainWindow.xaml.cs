@@ -473,11 +473,11 @@ public partial class MainWindow : Window
         // printer whose ticket replaced the one set before showing it.
         ForcarA4Retrato(dlg);
 
-        double page = dlg.PrintableAreaWidth > 0 ? dlg.PrintableAreaWidth : A4LarguraDip;
+        double larguraMedia = dlg.PrintableAreaWidth > 0 ? dlg.PrintableAreaWidth : A4LarguraDip;
         double alturaMedia = dlg.PrintableAreaHeight > 0 ? dlg.PrintableAreaHeight : A4AlturaDip;
 
         double originX = 0, originY = 0;
-        double mediaW = page, mediaH = alturaMedia;
+        double mediaW = larguraMedia, mediaH = alturaMedia;
         try
         {
             var caps = dlg.PrintQueue?.GetPrintCapabilities(dlg.PrintTicket);
@@ -503,7 +503,7 @@ public partial class MainWindow : Window
         {
             // Note that the width and height from the PrintDialog are passed as media size, and
             // the imageable extents as the usable area.
-            var pagina = MontarPaginaUnica(margem: 12, page, alturaMedia, originX, originY, mediaW, mediaH);
+            var pagina = MontarPaginaUnica(margem: 12, larguraMedia, alturaMedia, originX, originY, mediaW, mediaH);
             if (pagina != null)
                 dlg.PrintVisual(pagina, "DANFE");
         }
