@@ -18,10 +18,10 @@ internal static class SelecaoTexto
     /// Everything below reaches into internal types of the assembly that defines TextBlock by name;
     /// any lookup that returns null turns the feature off through Disponivel.
     /// </summary>
-    private static readonly System.Reflection.Assembly Pf = typeof(System.Windows.Controls.TextBlock).Assembly;
+    private static readonly Assembly PresentationFramework = typeof(TextBlock).Assembly;
 
-    private static readonly Type? TextEditorType      = Pf.GetType("System.Windows.Documents.TextEditor");
-    private static readonly Type? TextContainerType  = Pf.GetType("System.Windows.Documents.ITextContainer");
+    private static readonly Type? TextEditorType      = PresentationFramework.GetType("System.Windows.Documents.TextEditor");
+    private static readonly Type? TextContainerType  = PresentationFramework.GetType("System.Windows.Documents.ITextContainer");
     private static readonly PropertyInfo? IsReadOnlyProp = TextEditorType?.GetProperty("IsReadOnly", BindingFlags.NonPublic | BindingFlags.Instance);
     private static readonly PropertyInfo? TextViewProp   = TextEditorType?.GetProperty("TextView",   BindingFlags.NonPublic | BindingFlags.Instance);
     private static readonly MethodInfo?   RegisterMethod = TextEditorType?.GetMethod("RegisterCommandHandlers", BindingFlags.NonPublic | BindingFlags.Static, null,
